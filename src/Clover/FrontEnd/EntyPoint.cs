@@ -38,6 +38,7 @@ namespace Plugin.Clover.FrontEnd
             PM.OnBeforeDeleteModifyTransaction += PM_OnBeforeDeleteModifyTransaction;
             PM.OnSerializeToPrinterTransItemInElement += PM_OnSerializeToPrinterTransItemInElement;
             PM.OnBeforeAddPayment += PM_OnBeforeAddPayment;
+            PM.OnAfterManualChangeItemQuantityOrPrice += PM_OnAfterManualChangeItemQuantityOrPrice;
         }
 
 

@@ -257,7 +257,7 @@ namespace Plugin.Clover.FrontEnd
             JsonObject refundResult = new JsonObject();
             try {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                string url = "https://203.0.113.10:8093/CloverInteraction_Refund.aspx";
+                string url = Environment.GetEnvironmentVariable("CLOVER_ECOMMERCE_REFUND_URL") ?? "https://203.0.113.10:8093/CloverInteraction_Refund.aspx";
                 HttpWebRequest http = (HttpWebRequest)WebRequest.Create(url);
                 http.Method = "POST";
                 http.ContentType = "application/json";
@@ -367,6 +367,7 @@ namespace Plugin.Clover.FrontEnd
                     using (StreamReader sr = new StreamReader(sm, Encoding.UTF8)) {
                         String rsp = sr.ReadToEnd().ToString();
                         thankYouResult = JsonParser.Parse(rsp);
+                        thankYouResult["StatusCode"] = (int)response.StatusCode;
                         Trace.Log("thankYouResult： " + thankYouResult.ToString() + Environment.NewLine);
                     }
                 }
