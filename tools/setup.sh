@@ -12,10 +12,11 @@ setup() {
     apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
   fi
   dotnet build "$ROOT/Plugin.Clover.sln" -nologo -v q
-  # The stand-in terminals' HTTPS certificate, for localhost, trusted by Mono.
+  # The stand-in terminals' HTTPS certificate, for localhost, trusted by Mono (cert-sync trusts only the one it is given;
+  # a subject of its own keeps it from taking the place of an earlier one with the same name).
   if [ ! -f "$ROOT/.cert/localhost.pem" ]; then
     mkdir -p "$ROOT/.cert"
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost -addext subjectAltName=DNS:localhost \
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost/O=Plugin.Clover $(date +%s%N)" -addext subjectAltName=DNS:localhost \
       -keyout "$ROOT/.cert/localhost.key" -out "$ROOT/.cert/localhost.pem" 2>/dev/null
   fi
   cert-sync --quiet --user "$ROOT/.cert/localhost.pem"
