@@ -54,7 +54,7 @@ namespace Plugin.Clover.Tests
         }
 
         [Fact]
-        public void RefundErrorsReachTheCashier()
+        public void RefundThatTheTerminalRefusesIsNotReportedAsDone()
         {
             var till = new Till();
             BLogic BL = till.Plugin.BL;

@@ -40,7 +40,7 @@ IResult Refund(string paymentId, JsonNode request)
     if (paymentId == null || !payments.ContainsKey(paymentId)) return Error(404, "Payment " + paymentId + " not found");
     long left = Cents(payments[paymentId]["amount"]) + Cents(payments[paymentId]["tipAmount"]) - refunded.GetValueOrDefault(paymentId);
     long amount = request?["amount"] == null ? left : Cents(request["amount"]); // fullRefund, or the whole payment
-    if (amount <= 0 || amount > left) return Error(400, "Refund of " + amount + " is more than the " + left + " left of payment " + paymentId);
+    if (amount <= 0 || amount > left) return Error(400, "A refund of " + amount + " does not fit the " + left + " left of payment " + paymentId);
     refunded.AddOrUpdate(paymentId, amount, (_, before) => before + amount);
     Screen("Refunded " + amount + " of payment " + paymentId);
     return Results.Json(new JsonObject { ["refund"] = new JsonObject { ["id"] = NewId(), ["amount"] = amount, ["payment"] = new JsonObject { ["id"] = paymentId } } });
