@@ -10,21 +10,11 @@ namespace Plugin.Clover.Tests
 {
     public class SaleTests
     {
-        private static Transaction Sale(Till till, int parameter)
-        {
-            BLogic BL = till.Plugin.BL;
-            BL.AddArticle(1);
-            BL.AddArticle(2);
-            BL.PressKey(2272, parameter);
-            Till.WaitFor(() => BL.ClosedTransactions.Count == 1);
-            return BL.ClosedTransactions[0];
-        }
-
         [Fact]
         public void CardSaleAddsTheTipAndTheCloverPaymentAndCloses()
         {
             var till = new Till();
-            Transaction sale = Sale(till, 0);
+            Transaction sale = till.Sale(0);
             var tip = (TransArticle)sale.Items[2];
             Assert.Equal(9, tip.Article.ID);
             Assert.Equal(1.75m, tip.TotalPrice);
@@ -44,7 +34,7 @@ namespace Plugin.Clover.Tests
         public void CardNotPresentSaleIsKeyed()
         {
             var till = new Till();
-            Transaction sale = Sale(till, 2);
+            Transaction sale = till.Sale(2);
             Assert.Contains("\"cardNotPresent\":true", till.Terminal);
             Assert.Equal("KEYED", sale.GetPayments(null).Single().GetCustomField("EntryType"));
         }

@@ -24,13 +24,10 @@ namespace Plugin.Clover.Tests
             var till = new Till();
             BLogic BL = till.Plugin.BL;
             string kiosk = PaymentAtTheTerminal(till, 500);
-            BL.AddArticle(1);
             BL.CurrentTransaction.SetCustomField("cloverPayId", kiosk);
-            BL.PressKey(2272, 0);
-            Till.WaitFor(() => BL.ClosedTransactions.Count == 1);
-            string paid = BL.ClosedTransactions[0].GetPayments(null).Single().GetCustomField("paymentId").ToString();
+            string paid = till.Sale(0).GetPayments(null).Single().GetCustomField("paymentId").ToString();
             Assert.True(BL.DeleteLastTransaction());
-            Assert.Contains("SCREEN: Refunded 1375 of payment " + paid, till.Terminal);
+            Assert.Contains("SCREEN: Refunded 1925 of payment " + paid, till.Terminal);
             Assert.Contains("SCREEN: Refunded 500 of payment " + kiosk, till.Terminal);
             Assert.Equal(2, BL.Messages.Count(m => m == "INFO: Full Refund success！"));
         }
@@ -40,11 +37,7 @@ namespace Plugin.Clover.Tests
         {
             var till = new Till();
             BLogic BL = till.Plugin.BL;
-            BL.AddArticle(1);
-            BL.AddArticle(2);
-            BL.PressKey(2272, 0);
-            Till.WaitFor(() => BL.ClosedTransactions.Count == 1);
-            string paid = BL.ClosedTransactions[0].GetPayments(null).Single().GetCustomField("paymentId").ToString();
+            string paid = till.Sale(0).GetPayments(null).Single().GetCustomField("paymentId").ToString();
             BL.DeleteLastTransaction(1);
             Assert.Equal(-5m, BL.CurrentTransaction.Total);
             BL.Pay(2);

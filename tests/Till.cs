@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Plugin.Clover.FrontEnd;
+using TCPOS.FrontEnd.BusinessLogic;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -28,6 +29,17 @@ namespace Plugin.Clover.Tests
         }
 
         public int Port => File.Exists(log) ? int.Parse(Regex.Match(File.ReadAllText(log), @"127\.0\.0\.1:(\d+)").Groups[1].Value) : 1;
+
+        // A card sale (key 2272 with the parameter) of a pizza and a beer, until the sale closes the transaction.
+        public Transaction Sale(int parameter)
+        {
+            BLogic BL = Plugin.BL;
+            BL.AddArticle(1);
+            BL.AddArticle(2);
+            BL.PressKey(2272, parameter);
+            WaitFor(() => BL.ClosedTransactions.Count == 1);
+            return BL.ClosedTransactions[0];
+        }
 
         // What the terminal printed since this till was opened.
         public string Terminal => File.ReadAllText(log).Substring(mark);

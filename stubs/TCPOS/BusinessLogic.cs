@@ -130,12 +130,10 @@ namespace TCPOS.FrontEnd.BusinessLogic
         }
 
         // The host's part: what the cashier does at the till.
-        public TransArticle AddArticle(int articleId)
+        public void AddArticle(int articleId)
         {
             DbArticle article = DB.GetArticleByID(articleId);
-            var item = new TransArticle(CurrentTransaction, article, new[] { new DbPrice { Price = article.Price } });
-            CurrentTransaction.AddItem(item);
-            return item;
+            CurrentTransaction.AddItem(new TransArticle(CurrentTransaction, article, new[] { new DbPrice { Price = article.Price } }));
         }
 
         public void ChangePrice(int line, decimal price)
