@@ -59,14 +59,15 @@ namespace Plugin.Clover.Tests
             Assert.Empty(till.Plugin.BL.CurrentTransaction.GetPayments(null));
         }
 
-        [Fact]
-        public void OfflineTerminalIsAskedAgainToForceTheOfflinePayment()
+        [Theory]
+        [InlineData(0)]
+        [InlineData(2)]
+        public void OfflineTerminalIsAskedAgainToForceTheOfflinePaymentWhichIsRecorded(int parameter)
         {
             var till = new Till("offline");
-            till.Plugin.BL.AddArticle(1);
-            till.Plugin.BL.PressKey(2272, 0);
+            Transaction sale = till.Sale(parameter);
             Assert.Contains("\"deviceOptions\":{\"offlineOptions\":{\"forceOfflinePayment\":true}}", till.Terminal);
-            Assert.Contains("SCREEN: Approved 1250", till.Terminal);
+            Assert.Equal(17.50m, sale.GetPayments(null).Single().Amount);
         }
 
         [Fact]

@@ -233,6 +233,14 @@ namespace Plugin.Clover.FrontEnd
                                                         Trace.Log("***** Offline Pay Request *****" + Environment.NewLine + payRequest.ToString());
                                                         JsonObject offlineResponse = httpApi.salesPay(cloverDeviceParameter, uuid, payRequest);
                                                         Trace.Log("***** Offline Pay Result *****" + Environment.NewLine + offlineResponse.ToString());
+                                                        if (offlineResponse.ContainsField("payment") && ((JsonObject)offlineResponse["payment"])["result"].ToString() == "SUCCESS")
+                                                        {
+                                                            if ((int)tip["response"] > 0)
+                                                            {
+                                                                AddArticle((tip.GetDecimal("response") / 100), 1, cloverConfig.tip_article_id);
+                                                            }
+                                                            cloverTransToLocalDB(offlineResponse);
+                                                        }
                                                     }
                                                     catch (System.Net.WebException eb)
                                                     {
@@ -394,6 +402,14 @@ namespace Plugin.Clover.FrontEnd
                                                         Trace.Log("***** Offline Pay Request *****" + Environment.NewLine + payRequest.ToString());
                                                         JsonObject offlineResponse = httpApi.salesPay(cloverDeviceParameter, uuid, payRequest);
                                                         Trace.Log("***** Offline Pay Result *****" + Environment.NewLine + offlineResponse.ToString());
+                                                        if (offlineResponse.ContainsField("payment") && ((JsonObject)offlineResponse["payment"])["result"].ToString() == "SUCCESS")
+                                                        {
+                                                            if ((int)tip["response"] > 0)
+                                                            {
+                                                                AddArticle((tip.GetDecimal("response") / 100), 1, cloverConfig.tip_article_id);
+                                                            }
+                                                            cloverTransToLocalDB(offlineResponse);
+                                                        }
                                                     }
                                                     catch (System.Net.WebException eb)
                                                     {
