@@ -18,7 +18,7 @@ public static class Program
     {
         var db = new Database(dbFile, 1);
         if (!File.Exists(dbFile))
-            db.Execute(File.ReadAllText("tcpos.sql") + File.ReadAllText("Clover/clover_payment.sql") + @"
+            db.Execute(File.ReadAllText("tcpos.sql") + File.ReadAllText("clover_payment.sql") + @"
                 insert into shops values (1, 'S01', 'Main street', 'merchant-1', 'test-token');
                 insert into tills values (1, 'T01', 1, 'test-device', 'pos-1', 'localhost', '');
                 insert into articles values (1, 'Pizza', 12.50, 10), (2, 'Beer', 5.00, 10), (9, 'Tip', 0, 0);
