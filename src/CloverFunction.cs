@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using TCPOS.Debug;
 using System.Net;
-using System.Text;
 using System.IO;
 using TCPOS.Utilities;
 
@@ -30,8 +29,8 @@ namespace Plugin.Clover.FrontEnd
                 http.Headers.Add("authorization", "Bearer " + cdp.api_token);
                 http.Headers.Add("X-Clover-Device-Id", cdp.clover_device_id);
                 http.Headers.Add("X-POS-ID", cdp.clover_pos_id);
-                Trace.Log($@"***** Headers_X-POS-ID *****{Environment.NewLine}{http.Headers["X-POS-ID"].ToString()}");
-                Trace.Log($@"***** Headers_X-Clover-Device-Id *****{Environment.NewLine}{http.Headers["X-Clover-Device-Id"].ToString()}");
+                Trace.Log($@"***** Headers_X-POS-ID *****{Environment.NewLine}{http.Headers["X-POS-ID"]}");
+                Trace.Log($@"***** Headers_X-Clover-Device-Id *****{Environment.NewLine}{http.Headers["X-Clover-Device-Id"]}");
 
                 byte[] byteData = UTF8Encoding.UTF8.GetBytes(data);
                 using (var stream = http.GetRequestStream()) {
@@ -40,7 +39,7 @@ namespace Plugin.Clover.FrontEnd
                 var response = (HttpWebResponse)http.GetResponse();
                 using (Stream sm = response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm, Encoding.UTF8)) {
-                        String rsp = sr.ReadToEnd().ToString();
+                        String rsp = sr.ReadToEnd();
                         checkConnectedResult = JsonParser.Parse(rsp);
                         Trace.Log($@"***** Clover_Connectivity *****{Environment.NewLine}{checkConnectedResult.ToString()}");
 
@@ -54,7 +53,7 @@ namespace Plugin.Clover.FrontEnd
                 }
                     using (Stream sm = wex.Response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm)) {
-                        checkConnectedResult = JsonParser.Parse(sr.ReadToEnd().ToString());
+                        checkConnectedResult = JsonParser.Parse(sr.ReadToEnd());
                         Trace.Log($@"***** Clover_Connectivity_Exception *****{Environment.NewLine}{checkConnectedResult.ToString()}");
                         return checkConnectedResult;
                     }
@@ -87,7 +86,7 @@ namespace Plugin.Clover.FrontEnd
                 var response = (HttpWebResponse)http.GetResponse();
                 using (Stream sm = response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm, Encoding.UTF8)) {
-                        String rsp = sr.ReadToEnd().ToString();
+                        String rsp = sr.ReadToEnd();
                         getTipResult = JsonParser.Parse(rsp);
                         Trace.Log("getTipResult： " + getTipResult.ToString() + Environment.NewLine);
                     }
@@ -99,7 +98,7 @@ namespace Plugin.Clover.FrontEnd
                 }
                 using (Stream sm = wex.Response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm)) {
-                        getTipResult = JsonParser.Parse(sr.ReadToEnd().ToString());
+                        getTipResult = JsonParser.Parse(sr.ReadToEnd());
                         getTipResult["StatusCode"] = (int)((HttpWebResponse)wex.Response).StatusCode;
                         Trace.Log("getTipResult_Exception： " + getTipResult.ToString() + Environment.NewLine);
                     }
@@ -135,7 +134,7 @@ namespace Plugin.Clover.FrontEnd
                 var response = (HttpWebResponse)http.GetResponse();
                 using (Stream sm = response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm, Encoding.UTF8)) {
-                        String rsp = sr.ReadToEnd().ToString();
+                        String rsp = sr.ReadToEnd();
                         payResult = JsonParser.Parse(rsp);
                         Trace.Log($@"***** SalesPay *****{Environment.NewLine}{payResult.ToString()}");
                     }
@@ -147,7 +146,7 @@ namespace Plugin.Clover.FrontEnd
                 }
                 using (Stream sm = wex.Response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm)) {
-                        payResult = JsonParser.Parse(sr.ReadToEnd().ToString());
+                        payResult = JsonParser.Parse(sr.ReadToEnd());
                         payResult["StatusCode"] = (int)((HttpWebResponse)wex.Response).StatusCode;
                         Trace.Log("salesPay_Exception： " + payResult.ToString() + Environment.NewLine);
                     }
@@ -182,7 +181,7 @@ namespace Plugin.Clover.FrontEnd
                 var response = (HttpWebResponse)http.GetResponse();
                 using (Stream sm = response.GetResponseStream()){
                     using (StreamReader sr = new StreamReader(sm, Encoding.UTF8)) {
-                        String rsp = sr.ReadToEnd().ToString();
+                        String rsp = sr.ReadToEnd();
                         payResult = JsonParser.Parse(rsp);
                         Trace.Log("noCardPay： " + payResult.ToString() + Environment.NewLine);
                     }
@@ -194,7 +193,7 @@ namespace Plugin.Clover.FrontEnd
                 }
                 using (Stream sm = wex.Response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm)) {
-                        payResult = JsonParser.Parse(sr.ReadToEnd().ToString());
+                        payResult = JsonParser.Parse(sr.ReadToEnd());
                         payResult["StatusCode"] = (int)((HttpWebResponse)wex.Response).StatusCode;
                         Trace.Log("noCardPay_Exception： " + payResult.ToString() + Environment.NewLine);
                     }
@@ -229,7 +228,7 @@ namespace Plugin.Clover.FrontEnd
                 var response = (HttpWebResponse)http.GetResponse();
                 using (Stream sm = response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm, Encoding.UTF8)) {
-                        String rsp = sr.ReadToEnd().ToString();
+                        String rsp = sr.ReadToEnd();
                         refundResult = JsonParser.Parse(rsp);
                         Trace.Log("refund_Result： " + refundResult.ToString() + Environment.NewLine);
                     }
@@ -241,7 +240,7 @@ namespace Plugin.Clover.FrontEnd
                 }
                 using (Stream sm = wex.Response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm)) {
-                        refundResult = JsonParser.Parse(sr.ReadToEnd().ToString());
+                        refundResult = JsonParser.Parse(sr.ReadToEnd());
                         refundResult["StatusCode"] = (int)((HttpWebResponse)wex.Response).StatusCode;
                         Trace.Log("refund_Exception： " + refundResult.ToString() + Environment.NewLine);
                     }
@@ -272,7 +271,7 @@ namespace Plugin.Clover.FrontEnd
                 var response = (HttpWebResponse)http.GetResponse();
                 using (Stream sm = response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm, Encoding.UTF8)) {
-                        String rsp = sr.ReadToEnd().ToString();
+                        String rsp = sr.ReadToEnd();
                         refundResult = JsonParser.Parse(rsp);
                         Trace.Log("Ecommerce_Refund_Result： " + refundResult.ToString() + Environment.NewLine);
                     }
@@ -284,7 +283,7 @@ namespace Plugin.Clover.FrontEnd
                 }
                 using (Stream sm = wex.Response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm)) {
-                        refundResult = JsonParser.Parse(sr.ReadToEnd().ToString());
+                        refundResult = JsonParser.Parse(sr.ReadToEnd());
                         refundResult["StatusCode"] = (int)((HttpWebResponse)wex.Response).StatusCode;
                         Trace.Log("-------- Ecommerce_Refund_Exception -------- " + refundResult.ToString() + Environment.NewLine);
                     }
@@ -318,7 +317,7 @@ namespace Plugin.Clover.FrontEnd
                 var response = (HttpWebResponse)http.GetResponse();
                 using (Stream sm = response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm, Encoding.UTF8)) {
-                        String rsp = sr.ReadToEnd().ToString();
+                        String rsp = sr.ReadToEnd();
                         welcomeResult = JsonParser.Parse(rsp);
                         welcomeResult["StatusCode"] = (int)response.StatusCode;
                         Trace.Log("Welcome： " + welcomeResult.ToString() + Environment.NewLine);
@@ -331,7 +330,7 @@ namespace Plugin.Clover.FrontEnd
                 }
                 using (Stream sm = wex.Response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm)) {
-                        welcomeResult = JsonParser.Parse(sr.ReadToEnd().ToString());
+                        welcomeResult = JsonParser.Parse(sr.ReadToEnd());
                         welcomeResult["StatusCode"] = (int)((HttpWebResponse)wex.Response).StatusCode;
                         Trace.Log("welcome_Exception： " + welcomeResult.ToString() + Environment.NewLine);
                     }
@@ -365,7 +364,7 @@ namespace Plugin.Clover.FrontEnd
                 var response = (HttpWebResponse)http.GetResponse();
                 using (Stream sm = response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm, Encoding.UTF8)) {
-                        String rsp = sr.ReadToEnd().ToString();
+                        String rsp = sr.ReadToEnd();
                         thankYouResult = JsonParser.Parse(rsp);
                         thankYouResult["StatusCode"] = (int)response.StatusCode;
                         Trace.Log("thankYouResult： " + thankYouResult.ToString() + Environment.NewLine);
@@ -378,7 +377,7 @@ namespace Plugin.Clover.FrontEnd
                 }
                 using (Stream sm = wex.Response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm)) {
-                        thankYouResult = JsonParser.Parse(sr.ReadToEnd().ToString());
+                        thankYouResult = JsonParser.Parse(sr.ReadToEnd());
                         thankYouResult["StatusCode"] = (int)((HttpWebResponse)wex.Response).StatusCode;
                         Trace.Log("thankYouResult_Exception： " + thankYouResult.ToString() + Environment.NewLine);
                     }
@@ -404,7 +403,6 @@ namespace Plugin.Clover.FrontEnd
                 http.Headers.Add("authorization", "Bearer " + cdp.api_token);
                 http.Headers.Add("X-Clover-Device-Id", cdp.clover_device_id);
                 http.Headers.Add("X-POS-ID", cdp.clover_pos_id);
-                string msg = http.Headers.ToString();
                 Trace.Log("reset_url: " + url);
 
                 byte[] byteData = UTF8Encoding.UTF8.GetBytes(data);
@@ -414,7 +412,7 @@ namespace Plugin.Clover.FrontEnd
                 var response = (HttpWebResponse)http.GetResponse();
                 using (Stream sm = response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm, Encoding.UTF8)) {
-                        String rsp = sr.ReadToEnd().ToString();
+                        String rsp = sr.ReadToEnd();
                         resetResult = JsonParser.Parse(rsp);
                         resetResult["StatusCode"] = (int)response.StatusCode;
                         Trace.Log("resetDeviceResult： " + resetResult.ToString() + Environment.NewLine);
@@ -427,7 +425,7 @@ namespace Plugin.Clover.FrontEnd
                 }
                 using (Stream sm = wex.Response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm)) {
-                        resetResult = JsonParser.Parse(sr.ReadToEnd().ToString());
+                        resetResult = JsonParser.Parse(sr.ReadToEnd());
                         resetResult["StatusCode"] = (int)((HttpWebResponse)wex.Response).StatusCode;
                         Trace.Log("resetDevice_Exception： " + resetResult.ToString() + Environment.NewLine);
                     }
@@ -455,7 +453,6 @@ namespace Plugin.Clover.FrontEnd
                 http.Headers.Add("authorization", "Bearer " + cdp.api_token);
                 http.Headers.Add("X-Clover-Device-Id", cdp.clover_device_id);
                 http.Headers.Add("X-POS-ID", cdp.clover_pos_id);
-                string msg = http.Headers.ToString();
 
                 byte[] byteData = UTF8Encoding.UTF8.GetBytes(data);
                 using (var stream = http.GetRequestStream()) {
@@ -464,7 +461,7 @@ namespace Plugin.Clover.FrontEnd
                 var response = (HttpWebResponse)http.GetResponse();
                 using (Stream sm = response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm, Encoding.UTF8)) {
-                        String rsp = sr.ReadToEnd().ToString();
+                        String rsp = sr.ReadToEnd();
                         cancelResult = JsonParser.Parse(rsp);
                         cancelResult["StatusCode"] = (int)response.StatusCode;
                         Trace.Log($@"***** Cancel *****{Environment.NewLine}{cancelResult.ToString()}");
@@ -477,7 +474,7 @@ namespace Plugin.Clover.FrontEnd
                 }
                 using (Stream sm = wex.Response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm)) {
-                        cancelResult = JsonParser.Parse(sr.ReadToEnd().ToString());
+                        cancelResult = JsonParser.Parse(sr.ReadToEnd());
                         cancelResult["StatusCode"] = (int)((HttpWebResponse)wex.Response).StatusCode;
                         Trace.Log("Cancel_Exception： " + cancelResult.ToString() + Environment.NewLine);
                     }
@@ -505,7 +502,7 @@ namespace Plugin.Clover.FrontEnd
                 http.Headers.Add("X-Clover-Device-Id", cdp.clover_device_id);
                 http.Headers.Add("X-POS-ID", cdp.clover_pos_id);
 
-                byte[] byteData = UTF8Encoding.UTF8.GetBytes(para.ToString());
+                byte[] byteData = UTF8Encoding.UTF8.GetBytes(para);
                 using (var stream = http.GetRequestStream()) {
                     stream.Write(byteData, 0, byteData.Length);
                 }
@@ -513,7 +510,7 @@ namespace Plugin.Clover.FrontEnd
                 var response = (HttpWebResponse)http.GetResponse();
                 using (Stream sm = response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm, Encoding.UTF8)) {
-                        String rsp = sr.ReadToEnd().ToString();
+                        String rsp = sr.ReadToEnd();
                         displayMessageResult = JsonParser.Parse(rsp);
                         displayMessageResult["StatusCode"] = (int)response.StatusCode;
                         Trace.Log("displayResult： " + displayMessageResult.ToString() + Environment.NewLine);
@@ -526,7 +523,7 @@ namespace Plugin.Clover.FrontEnd
                 }
                 using (Stream sm = wex.Response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm)) {
-                        displayMessageResult = JsonParser.Parse(sr.ReadToEnd().ToString());
+                        displayMessageResult = JsonParser.Parse(sr.ReadToEnd());
                         displayMessageResult["StatusCode"] = (int)((HttpWebResponse)wex.Response).StatusCode;
                         Trace.Log("displayResult_Exception： " + displayMessageResult.ToString() + Environment.NewLine);
                     }
@@ -552,7 +549,6 @@ namespace Plugin.Clover.FrontEnd
                 http.Headers.Add("authorization", "Bearer " + cdp.api_token);
                 http.Headers.Add("X-Clover-Device-Id", cdp.clover_device_id);
                 http.Headers.Add("X-POS-ID", cdp.clover_pos_id);
-                string msg = http.Headers.ToString();
                 Trace.Log("print_url: " + url);
 
                 byte[] byteData = UTF8Encoding.UTF8.GetBytes(printPara.ToString());
@@ -563,7 +559,7 @@ namespace Plugin.Clover.FrontEnd
                 var response = (HttpWebResponse)http.GetResponse();
                 using (Stream sm = response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm, Encoding.UTF8)) {
-                        String rsp = sr.ReadToEnd().ToString();
+                        String rsp = sr.ReadToEnd();
                         printResult = JsonParser.Parse(rsp);
                         printResult["StatusCode"] = (int)response.StatusCode;
                         Trace.Log("printResult： " + printResult.ToString() + Environment.NewLine);
@@ -576,7 +572,7 @@ namespace Plugin.Clover.FrontEnd
                 }
                 using (Stream sm = wex.Response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm)) {
-                        printResult = JsonParser.Parse(sr.ReadToEnd().ToString());
+                        printResult = JsonParser.Parse(sr.ReadToEnd());
                         printResult["StatusCode"] = (int)((HttpWebResponse)wex.Response).StatusCode;
                         Trace.Log("printReceipt_Exception： " + printResult.ToString() + Environment.NewLine);
                     }
@@ -602,7 +598,6 @@ namespace Plugin.Clover.FrontEnd
                 http.Headers.Add("authorization", "Bearer " + cdp.api_token);
                 http.Headers.Add("X-Clover-Device-Id", cdp.clover_device_id);
                 http.Headers.Add("X-POS-ID", cdp.clover_pos_id);
-                string msg = http.Headers.ToString();
                 Trace.Log("print_url: " + url);
 
                 byte[] byteData = UTF8Encoding.UTF8.GetBytes(printPara.ToString());
@@ -613,7 +608,7 @@ namespace Plugin.Clover.FrontEnd
                 var response = (HttpWebResponse)http.GetResponse();
                 using (Stream sm = response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm, Encoding.UTF8)) {
-                        String rsp = sr.ReadToEnd().ToString();
+                        String rsp = sr.ReadToEnd();
                         printResult = JsonParser.Parse(rsp);
                         printResult["StatusCode"] = (int)response.StatusCode;
                         Trace.Log("printRefundReceipt_Result： " + printResult.ToString() + Environment.NewLine);
@@ -626,7 +621,7 @@ namespace Plugin.Clover.FrontEnd
                 }
                 using (Stream sm = wex.Response.GetResponseStream()) {
                     using (StreamReader sr = new StreamReader(sm)) {
-                        printResult = JsonParser.Parse(sr.ReadToEnd().ToString());
+                        printResult = JsonParser.Parse(sr.ReadToEnd());
                         printResult["StatusCode"] = (int)((HttpWebResponse)wex.Response).StatusCode;
                         Trace.Log("printRefundReceipt_Exception： " + printResult.ToString() + Environment.NewLine);
                     }
