@@ -26,7 +26,7 @@ namespace Plugin.Clover.FrontEnd
         public CloverConfig cloverConfig { get; set; }
         public CloverDeviceParameter cloverDeviceParameter { get; set; }
         public System.Timers.Timer aTimer = new System.Timers.Timer();
-        private int flag = 0;
+        private int cancelFlag = 0;
 
 
         public void Register(TCPOS.FrontEnd.BusinessLogic.BLogic BL, PluginManager PM)
@@ -156,7 +156,7 @@ namespace Plugin.Clover.FrontEnd
             {
                 if (key.FunctionParameter == 0)
                 {
-                    flag = 0;
+                    cancelFlag = 0;
                     if (BL.CurrentTransaction.AmountToPay() > 0)
                     {
                         Trace.Log("***** Begin Card Sale *****");
@@ -197,7 +197,7 @@ namespace Plugin.Clover.FrontEnd
                                         Trace.Log("***** Clover Pay Request *****" + Environment.NewLine + payRequest.ToString());
                                         try
                                         {
-                                            if (flag != 1)
+                                            if (cancelFlag != 1)
                                             {
                                                 Trace.Log("***** Begin Call Pay interface *****");
                                                 JsonObject payResult = httpApi.salesPay(cloverDeviceParameter, uuid, payRequest);
@@ -221,15 +221,15 @@ namespace Plugin.Clover.FrontEnd
                                                     {
                                                         Trace.Log("***** Begin Offline Pay *****");
                                                         //setting offline
-                                                        var offline_responsestr = @"{
+                                                        var offline_optionsstr = @"{
 
                                                                               ""offlineOptions"": 
                                                                              {
                                                                               ""forceOfflinePayment"": true
                                                                               }
                                                                            }";
-                                                        JsonObject offline_response = JsonParser.Parse(offline_responsestr);
-                                                        payRequest["deviceOptions"] = offline_response;
+                                                        JsonObject offline_options = JsonParser.Parse(offline_optionsstr);
+                                                        payRequest["deviceOptions"] = offline_options;
                                                         Trace.Log("***** Offline Pay Request *****" + Environment.NewLine + payRequest.ToString());
                                                         JsonObject offlineResponse = httpApi.salesPay(cloverDeviceParameter, uuid, payRequest);
                                                         Trace.Log("***** Offline Pay Result *****" + Environment.NewLine + offlineResponse.ToString());
@@ -273,7 +273,7 @@ namespace Plugin.Clover.FrontEnd
                                     else
                                     {
                                         Trace.Log("Tip Error Send Welcome");
-                                        if (flag != 1)
+                                        if (cancelFlag != 1)
                                         {
                                             Trace.Log("not press cancel");
                                             httpApi.cancelOperation(cloverDeviceParameter);
@@ -285,7 +285,7 @@ namespace Plugin.Clover.FrontEnd
                                 waitForm.ShowDialog();
                                 if (waitForm.DialogResult == DialogResult.No || waitForm.DialogResult == DialogResult.Cancel)
                                 {
-                                    flag = 1;
+                                    cancelFlag = 1;
                                     httpApi.cancelOperation(cloverDeviceParameter);
                                     Thread.Sleep(1000);
                                     httpApi.showWelcome(cloverDeviceParameter);
@@ -317,7 +317,7 @@ namespace Plugin.Clover.FrontEnd
                 }
                 if (key.FunctionParameter == 2)
                 {
-                    flag = 0;
+                    cancelFlag = 0;
                     if (BL.CurrentTransaction.AmountToPay() > 0)
                     {
                         Trace.Log("***** Begin Card Not Present Sale *****");
@@ -366,7 +366,7 @@ namespace Plugin.Clover.FrontEnd
                                         Trace.Log("***** NoCardPay-Request *****" + Environment.NewLine + payRequest.ToString());
                                         try
                                         {
-                                            if (flag != 1)
+                                            if (cancelFlag != 1)
                                             {
                                                 JsonObject payResult = httpApi.noCardPay(cloverDeviceParameter, uuid, payRequest);
                                                 if (payResult.ContainsField("payment") && ((JsonObject)payResult["payment"])["result"].ToString() == "SUCCESS")
@@ -390,15 +390,15 @@ namespace Plugin.Clover.FrontEnd
                                                     {
                                                         Trace.Log("***** Begin Offline Pay *****");
                                                         //setting offline
-                                                        var offline_responsestr = @"{
+                                                        var offline_optionsstr = @"{
 
                                                                               ""offlineOptions"": 
                                                                              {
                                                                               ""forceOfflinePayment"": true
                                                                               }
                                                                            }";
-                                                        JsonObject offline_response = JsonParser.Parse(offline_responsestr);
-                                                        payRequest["deviceOptions"] = offline_response;
+                                                        JsonObject offline_options = JsonParser.Parse(offline_optionsstr);
+                                                        payRequest["deviceOptions"] = offline_options;
                                                         Trace.Log("***** Offline Pay Request *****" + Environment.NewLine + payRequest.ToString());
                                                         JsonObject offlineResponse = httpApi.salesPay(cloverDeviceParameter, uuid, payRequest);
                                                         Trace.Log("***** Offline Pay Result *****" + Environment.NewLine + offlineResponse.ToString());
@@ -448,7 +448,7 @@ namespace Plugin.Clover.FrontEnd
                                 waitForm.ShowDialog();
                                 if (waitForm.DialogResult == DialogResult.No || waitForm.DialogResult == DialogResult.Cancel)
                                 {
-                                    flag = 1;
+                                    cancelFlag = 1;
                                     httpApi.cancelOperation(cloverDeviceParameter);
                                     Thread.Sleep(1000);
                                     httpApi.showWelcome(cloverDeviceParameter);
@@ -637,8 +637,8 @@ namespace Plugin.Clover.FrontEnd
             Trace.Log("***** Amount From PayResult *****" + Environment.NewLine + pAmount.ToString());
             decimal pTipAmount = Convert.ToDecimal(((JsonObject)payResult["payment"])["tipAmount"]);
             Trace.Log("***** TipAmount From PayResult *****" + Environment.NewLine + pTipAmount.ToString());
-            decimal pTaxAmuont = Convert.ToDecimal(((JsonObject)payResult["payment"])["taxAmount"]);
-            Trace.Log("***** TaxAmount From PayResult *****" + Environment.NewLine + pTaxAmuont.ToString());
+            decimal pTaxAmount = Convert.ToDecimal(((JsonObject)payResult["payment"])["taxAmount"]);
+            Trace.Log("***** TaxAmount From PayResult *****" + Environment.NewLine + pTaxAmount.ToString());
             TransPayment payment = new TransPayment(BL.CurrentTransaction, BL.DB.GetPaymentByID(Convert.ToInt32(cloverConfig.clover_payment_id)));
             payment.Amount = (pAmount + pTipAmount) / 100;
             Trace.Log("***** TransPayment payment.Amount *****" + Environment.NewLine + payment.Amount.ToString());
@@ -649,10 +649,10 @@ namespace Plugin.Clover.FrontEnd
             payment.SetCustomField("externalPaymentId", ((JsonObject)payResult["payment"])["externalPaymentId"].ToString());
             payment.SetCustomField("paymentId", ((JsonObject)payResult["payment"])["id"].ToString());
             payment.SetCustomField("cardType", cardType);
-            payment.SetCustomField("Amount", pAmount + pTipAmount + pTaxAmuont);
-            string str1 = TCPOS.DbHelper.SafeConvert.ToString(((JsonObject)((JsonObject)payResult["payment"])["cardTransaction"])["first6"]);
-            string str2 = TCPOS.DbHelper.SafeConvert.ToString(((JsonObject)((JsonObject)payResult["payment"])["cardTransaction"])["last4"]);
-            payment.SetCustomField("CardNo", str1 + "******" + str2);
+            payment.SetCustomField("Amount", pAmount + pTipAmount + pTaxAmount);
+            string first6 = TCPOS.DbHelper.SafeConvert.ToString(((JsonObject)((JsonObject)payResult["payment"])["cardTransaction"])["first6"]);
+            string last4 = TCPOS.DbHelper.SafeConvert.ToString(((JsonObject)((JsonObject)payResult["payment"])["cardTransaction"])["last4"]);
+            payment.SetCustomField("CardNo", first6 + "******" + last4);
             payment.SetCustomField("EntryType", ((JsonObject)((JsonObject)payResult["payment"])["cardTransaction"])["entryType"].ToString());
             payment.SetCustomField("AuthCode", ((JsonObject)((JsonObject)payResult["payment"])["cardTransaction"])["authCode"].ToString());
             payment.SetCustomField("ReferenceId", ((JsonObject)((JsonObject)payResult["payment"])["cardTransaction"])["referenceId"].ToString());
