@@ -42,7 +42,7 @@ namespace Plugin.Clover.FrontEnd
         }
 
 
-        private void PM_OnBeforeAddPayment(TCPOS.FrontEnd.DataClasses.DbPayment payment, ref bool discardPayment)
+        private void PM_OnBeforeAddPayment(DbPayment payment, ref bool discardPayment)
         {
             if (payment.ID == cloverConfig.clover_payment_id)
             {
@@ -63,7 +63,7 @@ namespace Plugin.Clover.FrontEnd
                         {
                             payment_Id = "";
                             BL.MsgInfo("Partial Refund success！", Int32.MaxValue);
-                            System.Threading.Thread.Sleep(1000);
+                            Thread.Sleep(1000);
                             httpApi.showWelcome(cloverDeviceParameter);
                             Trace.Log("******** Partial Refund success ********");
                         }
@@ -82,7 +82,7 @@ namespace Plugin.Clover.FrontEnd
             if (item.ItemType == TCPOS.FrontEnd.BusinessLogic.TransItem.ItemTypes.Payment)
             {
                 Trace.Log("item is TransPayment");
-                var payment = item as TCPOS.FrontEnd.BusinessLogic.TransPayment;
+                var payment = item as TransPayment;
                 if (payment.GetCustomField("Amount") != null)
                 {
                     if (payment.Amount > 0)
@@ -122,13 +122,13 @@ namespace Plugin.Clover.FrontEnd
 
         private void PM_OnAfterManualChangeItemQuantityOrPrice(TCPOS.FrontEnd.BusinessLogic.TransItem item)
         {
-            if (item is TCPOS.FrontEnd.BusinessLogic.TransArticle)
+            if (item is TransArticle article)
             {
-                Trace.Log("SelectedArticle_RefundPrice:" + ((TCPOS.FrontEnd.BusinessLogic.TransArticle)item).TotalPrice.ToString());
-                if (((TCPOS.FrontEnd.BusinessLogic.TransArticle)item).TotalPrice < 0)
+                Trace.Log("SelectedArticle_RefundPrice:" + article.TotalPrice.ToString());
+                if (article.TotalPrice < 0)
                 {
-                    decimal tax = ((TCPOS.FrontEnd.BusinessLogic.TransArticle)item).TotalPrice * (((TCPOS.FrontEnd.BusinessLogic.TransArticle)item).VatPercent / 100m);
-                    ((TCPOS.FrontEnd.BusinessLogic.TransArticle)item).TotalPrice = ((TCPOS.FrontEnd.BusinessLogic.TransArticle)item).TotalPrice + tax;
+                    decimal tax = article.TotalPrice * (article.VatPercent / 100m);
+                    article.TotalPrice = article.TotalPrice + tax;
                     BL.CurrentTransaction.CalculateTransTotal();
                     BL.RefreshTransactionItems(false);
                 }
@@ -169,9 +169,8 @@ namespace Plugin.Clover.FrontEnd
                             if (con["connected"].ToString() == "true")
                             {
                                 WaittingForm waitForm = new WaittingForm(BL, cloverConfig.time_out, "Please Waiting....", 2, 3);
-                                Task task1 = Task.Factory.StartNew(() =>
+                                Task.Factory.StartNew(() =>
                                 {
-                                    int listenFlag = 100;
                                     tipRequest["baseAmount"] = BL.CurrentTransaction.Total * 100;
                                     Trace.Log("***** Clover Tip Request *****" + Environment.NewLine + tipRequest.ToString());
                                     JsonObject tip = httpApi.readTip(cloverDeviceParameter, tipRequest);
@@ -191,7 +190,7 @@ namespace Plugin.Clover.FrontEnd
                                         BL.CurrentTransaction.CalculateTransTotal();
                                         payRequest["amount"] = BL.CurrentTransaction.AmountToPay() * 100;
                                         payRequest["externalPaymentId"] = ranNum;
-                                        payRequest["taxAmount"] = BL.CurrentTransaction.TaxTotal * listenFlag;
+                                        payRequest["taxAmount"] = BL.CurrentTransaction.TaxTotal * 100;
                                         payRequest["tipAmount"] = (int)tip["response"];
                                         payRequest["final"] = true;
                                         Trace.Log("***** Clover Pay Request *****" + Environment.NewLine + payRequest.ToString());
@@ -333,9 +332,8 @@ namespace Plugin.Clover.FrontEnd
                             {
                                 Trace.Log("***** Connectivity is True *****");
                                 WaittingForm waitForm = new WaittingForm(BL, cloverConfig.time_out, "Please Waiting....", 2, 3);
-                                Task task1 = Task.Factory.StartNew(() =>
+                                Task.Factory.StartNew(() =>
                                 {
-                                    int listenFlag = 100;
                                     tipRequest["baseAmount"] = BL.CurrentTransaction.Total * 100;
                                     Trace.Log("***** TipRequest *****" + Environment.NewLine + tipRequest.ToString());
                                     JsonObject tip = httpApi.readTip(cloverDeviceParameter, tipRequest);
@@ -356,7 +354,7 @@ namespace Plugin.Clover.FrontEnd
                                         BL.CurrentTransaction.CalculateTransTotal();
                                         payRequest["amount"] = BL.CurrentTransaction.AmountToPay() * 100;
                                         payRequest["externalPaymentId"] = ranNum;
-                                        payRequest["taxAmount"] = BL.CurrentTransaction.TaxTotal * listenFlag;
+                                        payRequest["taxAmount"] = BL.CurrentTransaction.TaxTotal * 100;
                                         payRequest["tipAmount"] = (int)tip["response"];
                                         payRequest["final"] = true;
                                         JsonArray cardEntryMethods = new JsonArray() { "MANUAL" };
@@ -476,10 +474,10 @@ namespace Plugin.Clover.FrontEnd
         public void PM_OnBeforeDeleteModifyTransaction(TCPOS.FrontEnd.BusinessLogic.Transaction transaction, TCPOS.FrontEnd.BusinessLogic.TransactionResumeData.DeleteTypes deleteType, Boolean interactive, ref Boolean abortOperation)
         {
             JsonObject refundRequest = new JsonObject();
-            TCPOS.FrontEnd.BusinessLogic.TransPayment[] payments = transaction.GetPayments(null);
+            TransPayment[] payments = transaction.GetPayments(null);
             if (deleteType == TCPOS.FrontEnd.BusinessLogic.TransactionResumeData.DeleteTypes.Total)
             {
-                foreach (TCPOS.FrontEnd.BusinessLogic.TransPayment payitem in payments)
+                foreach (TransPayment payitem in payments)
                 {
                     if (payitem.Data.ID == cloverConfig.clover_payment_id && payitem.GetCustomField("paymentId") != null)
                     {
@@ -496,7 +494,7 @@ namespace Plugin.Clover.FrontEnd
                             if (refundResult.ContainsField("refund"))
                             {
                                 BL.MsgInfo("Full Refund success！", Int32.MaxValue);
-                                System.Threading.Thread.Sleep(1000);
+                                Thread.Sleep(1000);
                                 httpApi.showWelcome(cloverDeviceParameter);
                             }
                         }
@@ -525,7 +523,7 @@ namespace Plugin.Clover.FrontEnd
                         if (refundResult.ContainsField("refund"))
                         {
                             BL.MsgInfo("Full Refund success！", Int32.MaxValue);
-                            System.Threading.Thread.Sleep(1000);
+                            Thread.Sleep(1000);
                             httpApi.showWelcome(cloverDeviceParameter);
                         }
                     }
@@ -539,7 +537,7 @@ namespace Plugin.Clover.FrontEnd
             else
             {
                 Trace.Log("******** Reund is partial refund ********");
-                foreach (TCPOS.FrontEnd.BusinessLogic.TransPayment payitem in payments)
+                foreach (TransPayment payitem in payments)
                 {
                     if (payitem.Data.ID == cloverConfig.clover_payment_id)
                     {
@@ -574,15 +572,13 @@ namespace Plugin.Clover.FrontEnd
         public bool regexMobile(string phone)
         {
             Regex regex = new Regex(@"\(?\d{3}\)?-? *\d{3}-? *-?\d{4}");
-            var result = regex.IsMatch(phone);
-            return result;
+            return regex.IsMatch(phone);
         }
 
         public bool regexEmail(string mail)
         {
             Regex regex = new Regex(@"^(\w)+(\.\w)*@(\w)+((\.\w+)+)$");
-            var result = regex.IsMatch(mail);
-            return result;
+            return regex.IsMatch(mail);
         }
 
         public void checkConnect(object sender, ElapsedEventArgs e)
@@ -639,7 +635,7 @@ namespace Plugin.Clover.FrontEnd
             Trace.Log("***** TipAmount From PayResult *****" + Environment.NewLine + pTipAmount.ToString());
             decimal pTaxAmount = Convert.ToDecimal(((JsonObject)payResult["payment"])["taxAmount"]);
             Trace.Log("***** TaxAmount From PayResult *****" + Environment.NewLine + pTaxAmount.ToString());
-            TransPayment payment = new TransPayment(BL.CurrentTransaction, BL.DB.GetPaymentByID(Convert.ToInt32(cloverConfig.clover_payment_id)));
+            TransPayment payment = new TransPayment(BL.CurrentTransaction, BL.DB.GetPaymentByID(cloverConfig.clover_payment_id));
             payment.Amount = (pAmount + pTipAmount) / 100;
             Trace.Log("***** TransPayment payment.Amount *****" + Environment.NewLine + payment.Amount.ToString());
             Trace.Log("***** GetDecimalAmount *****" + Environment.NewLine + ((pAmount) / 100).ToString());
@@ -650,13 +646,13 @@ namespace Plugin.Clover.FrontEnd
             payment.SetCustomField("paymentId", ((JsonObject)payResult["payment"])["id"].ToString());
             payment.SetCustomField("cardType", cardType);
             payment.SetCustomField("Amount", pAmount + pTipAmount + pTaxAmount);
-            string first6 = TCPOS.DbHelper.SafeConvert.ToString(((JsonObject)((JsonObject)payResult["payment"])["cardTransaction"])["first6"]);
-            string last4 = TCPOS.DbHelper.SafeConvert.ToString(((JsonObject)((JsonObject)payResult["payment"])["cardTransaction"])["last4"]);
+            string first6 = SafeConvert.ToString(((JsonObject)((JsonObject)payResult["payment"])["cardTransaction"])["first6"]);
+            string last4 = SafeConvert.ToString(((JsonObject)((JsonObject)payResult["payment"])["cardTransaction"])["last4"]);
             payment.SetCustomField("CardNo", first6 + "******" + last4);
             payment.SetCustomField("EntryType", ((JsonObject)((JsonObject)payResult["payment"])["cardTransaction"])["entryType"].ToString());
             payment.SetCustomField("AuthCode", ((JsonObject)((JsonObject)payResult["payment"])["cardTransaction"])["authCode"].ToString());
             payment.SetCustomField("ReferenceId", ((JsonObject)((JsonObject)payResult["payment"])["cardTransaction"])["referenceId"].ToString());
-            if (BL.DB.GetPaymentByID(Convert.ToInt32(cloverConfig.clover_payment_id)).Type == DbPayment.PaymentType.CreditCard)
+            if (BL.DB.GetPaymentByID(cloverConfig.clover_payment_id).Type == DbPayment.PaymentType.CreditCard)
             {
                 payment.CreditCardAuthorization = new TCPOS.FrontEnd.Devices.SharedInterfaces.CreditCardAuthorization()
                 {
@@ -707,7 +703,7 @@ namespace Plugin.Clover.FrontEnd
                 if (duplicateRefundRes.ContainsField("refund"))
                 {
                     BL.MsgInfo("duplicate-pay refund success！", Int32.MaxValue);
-                    System.Threading.Thread.Sleep(1000);
+                    Thread.Sleep(1000);
                     httpApi.showWelcome(cloverDeviceParameter);
                 }
             }
